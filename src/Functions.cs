@@ -1,0 +1,6 @@
+/// <summary>
+/// Holds no members; every step of the tool lives in Program.
+/// </summary>
+public static class Functions
+{
+}
