@@ -6,6 +6,11 @@ namespace FoxCert
 {
     public class Program
     {
+        public static void Main(string[] args)
+        {
+            Start(args);
+        }
+
         /// <summary>
         /// The OpenSSL check runs before argument parsing, so even the help text needs OpenSSL on
         /// the PATH.
