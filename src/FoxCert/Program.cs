@@ -57,7 +57,7 @@ namespace FoxCert
                 }
                 else if (currentArg.StartsWith("/out:"))
                 {
-                    outputPath = currentArg.Substring(5);
+                    outputPath = args[i].Substring(5);
                 }
                 else
                 {
