@@ -108,11 +108,12 @@ namespace FoxCert
                     CreateNoWindow = true
                 };
 
-                var process = new System.Diagnostics.Process { StartInfo = startInfo };
+                using var process = new System.Diagnostics.Process { StartInfo = startInfo };
                 process.Start();
 
+                var errorReader = process.StandardError.ReadToEndAsync();
                 string output = process.StandardOutput.ReadToEnd();
-                string error = process.StandardError.ReadToEnd();
+                string error = errorReader.Result;
                 // Both streams are read to the end before waiting on exit.
                 process.WaitForExit();
 
@@ -137,14 +138,15 @@ namespace FoxCert
                 
                 // The same start settings are reused; only the encoded command changes.
                 startInfo.Arguments = $"-NoProfile -EncodedCommand {EncodeCommand(exportCommand)}";
-                process = new System.Diagnostics.Process { StartInfo = startInfo };
-                process.Start();
+                using var exportProcess = new System.Diagnostics.Process { StartInfo = startInfo };
+                exportProcess.Start();
 
-                output = process.StandardOutput.ReadToEnd();
-                error = process.StandardError.ReadToEnd();
-                process.WaitForExit();
+                errorReader = exportProcess.StandardError.ReadToEndAsync();
+                output = exportProcess.StandardOutput.ReadToEnd();
+                error = errorReader.Result;
+                exportProcess.WaitForExit();
 
-                if (process.ExitCode != 0)
+                if (exportProcess.ExitCode != 0)
                 {
                     throw new Exception($"Error exporting certificate: {error}");
                 }
@@ -220,7 +222,7 @@ namespace FoxCert
                     CreateNoWindow = true
                 };
 
-                var process = new System.Diagnostics.Process { StartInfo = startInfo };
+                using var process = new System.Diagnostics.Process { StartInfo = startInfo };
                 process.Start();
                 string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
