@@ -36,8 +36,8 @@ namespace FoxCert
 
             for (int i = 0; i < args.Length; i++)
             {
-                // Only switch matching uses this lowercased copy; the password value is cut from
-                // the original argument so its case is kept.
+                // Only switch matching uses this lowercased copy; the password and output path
+                // values are cut from the original argument so their case is kept.
                 string currentArg = args[i].ToLower();
                 
                 if (currentArg == "-c" || currentArg == "--create")
